@@ -1,0 +1,20 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+
+public partial class documentation : System.Web.UI.Page
+{
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        bool AUTHENTICATED = (Session["AUTHENTICATED"] == "Y");
+        if (!AUTHENTICATED)
+        {
+            Response.Write("<SCRIPT>parent.location='main.aspx?mode=logon'</SCRIPT>");
+            Response.End();
+        }
+    }
+}
