@@ -40,12 +40,12 @@ public partial class collections : System.Web.UI.Page
         String apphome = System.Web.HttpContext.Current.Server.MapPath("collections.aspx");
         apphome = apphome.Substring(0, apphome.IndexOf("collections.aspx"));
 
-        String path = apphome + "\\collections";
+        String path = apphome + "/collections";
         String[] files = Directory.GetDirectories(path);
         foreach (String file in files)
         {
             String collectionid = Path.GetFileName(file);
-            String collectionDef = apphome + "\\collections" + "\\" + collectionid + "\\config_" + collectionid + ".xml";
+            String collectionDef = apphome + "/collections" + "/" + collectionid + "/config_" + collectionid + ".xml";
             lookupCollectionDetails(collectionid, collectionDef);
         }
     }

@@ -30,10 +30,10 @@ public partial class createcollection : System.Web.UI.Page
 
         //get config and template loc
         String apphome = System.Web.HttpContext.Current.Server.MapPath("collections.aspx");
-        apphome=apphome.Substring(0,apphome.IndexOf("\\collections.aspx"));
+        apphome=apphome.Substring(0,apphome.IndexOf("/collections.aspx"));
 
-        config = apphome + "\\config\\tabuladx_config.xml";
-        ctemplate = apphome + "\\config\\collection_template.xml";
+        config = apphome + "/config/tabuladx_config.xml";
+        ctemplate = apphome + "/config/collection_template.xml";
 
         //get next collection id
         XmlDocument xmlDoc = new XmlDocument();
@@ -47,16 +47,16 @@ public partial class createcollection : System.Web.UI.Page
         //save next collection id
         xmlDoc.Save(config);
 
-        String collectionPath = apphome + "\\collections\\" + collectionid;
+        String collectionPath = apphome + "/collections/" + collectionid;
         System.IO.Directory.CreateDirectory(collectionPath);
-        System.IO.Directory.CreateDirectory(collectionPath + "\\temp");
-        System.IO.Directory.CreateDirectory(collectionPath + "\\indexlog");
-        System.IO.Directory.CreateDirectory(collectionPath + "\\index");
-        System.IO.Directory.CreateDirectory(collectionPath + "\\thumbnails");
+        System.IO.Directory.CreateDirectory(collectionPath + "/temp");
+        System.IO.Directory.CreateDirectory(collectionPath + "/indexlog");
+        System.IO.Directory.CreateDirectory(collectionPath + "/index");
+        System.IO.Directory.CreateDirectory(collectionPath + "/thumbnails");
 
             
         //copy the config file
-        cdetails = collectionPath + "\\config_" + collectionid + ".xml";
+        cdetails = collectionPath + "/config_" + collectionid + ".xml";
         System.IO.File.Copy(ctemplate, cdetails);
 
         //update the collections details
@@ -66,9 +66,9 @@ public partial class createcollection : System.Web.UI.Page
         node = xmlDoc.SelectSingleNode("/collection/collectionname");
         node.InnerText = "Collection " + collectionid;
         node = xmlDoc.SelectSingleNode("/collection/indexfolder");
-        node.InnerText = collectionPath + "\\index";
+        node.InnerText = collectionPath + "/index";
         node = xmlDoc.SelectSingleNode("/collection/thumbnailfolder");
-        node.InnerText = collectionPath + "\\thumbnails";
+        node.InnerText = collectionPath + "/thumbnails";
         node = xmlDoc.SelectSingleNode("/collection/collectionstatus");
         node.InnerText = "Created";
         node = xmlDoc.SelectSingleNode("/collection/lastupdated");
@@ -78,7 +78,7 @@ public partial class createcollection : System.Web.UI.Page
         xmlDoc.Save(cdetails);
 
         //now create the new index
-        doClear(collectionPath + "\\index");
+        doClear(collectionPath + "/index");
 
         Response.Write("<script>alert(\"Collection " + collectionid + " created\"); parent.location=\"main.aspx?mode=collections\";</script>");
         Response.End();

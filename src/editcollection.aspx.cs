@@ -76,8 +76,8 @@ public partial class editcollection : System.Web.UI.Page
         string commupdate = (Request.Form["collectionupdate"]);
         string commdelete = (Request.Form["collectiondelete"]);
         string apphome = System.Web.HttpContext.Current.Server.MapPath("collections.aspx");
-        apphome = apphome.Substring(0, apphome.IndexOf("\\collections.aspx"));
-        collectionDef = apphome + "\\collections" + "\\" + collectionid + "\\config_" + collectionid + ".xml";
+        apphome = apphome.Substring(0, apphome.IndexOf("/collections.aspx"));
+        collectionDef = apphome + "/collections" + "/" + collectionid + "/config_" + collectionid + ".xml";
 
         if (commdelete != null)
         {
@@ -105,8 +105,8 @@ public partial class editcollection : System.Web.UI.Page
     private void deleteCollection(string collectionid)
     {
         string apphome = System.Web.HttpContext.Current.Server.MapPath("collections.aspx");
-        apphome = apphome.Substring(0, apphome.IndexOf("\\collections.aspx"));
-        string path = apphome + "\\collections" + "\\" + collectionid;
+        apphome = apphome.Substring(0, apphome.IndexOf("/collections.aspx"));
+        string path = apphome + "/collections" + "/" + collectionid;
         System.IO.Directory.Delete(path, true);
     }
 

@@ -37,14 +37,14 @@ public partial class indexcollection : System.Web.UI.Page
         string servpath;
         
         servpath = HttpContext.Current.Server.MapPath("collections.aspx");
-        servpath = servpath.Substring(0, servpath.IndexOf("\\collections.aspx"));
-        configDef = servpath + "\\config\\tabuladx_config.xml";
+        servpath = servpath.Substring(0, servpath.IndexOf("/collections.aspx"));
+        configDef = servpath + "/config/tabuladx_config.xml";
     
         collectionid = Request["collectionid"];
 		indexAction = Request["indexaction"];
 
-        tabuladxEXE = servpath + "\\bin\\tabuladx.exe";
-        collectionDef = servpath + "\\collections\\" + collectionid + "\\config_" + collectionid + ".xml";
+        tabuladxEXE = servpath + "/bin/tabuladx.exe";
+        collectionDef = servpath + "/collections/" + collectionid + "/config_" + collectionid + ".xml";
 
         
         Response.Write("<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\">");
@@ -92,7 +92,7 @@ public partial class indexcollection : System.Web.UI.Page
         if (node.InnerText == "")
             indexUserPassword = "";
         else
-        indexUserPassword = tabuladx.Crypto.DecryptData(node.InnerText, "ENCRYPTION_KEY_PLACEHOLDER");
+        indexUserPassword = tabuladx.Crypto.DecryptData(node.InnerText, "tdx2");
     }
 
     private void doListTasks()

@@ -388,10 +388,10 @@ public partial class search : System.Web.UI.Page
 		xslFile = "";
 
 		string servpath = Server.MapPath("search.aspx");
-        servpath = servpath.Substring(0, servpath.IndexOf("\\search.aspx"));
+        servpath = servpath.Substring(0, servpath.IndexOf("/search.aspx"));
 
-		string collectionsRoot = Path.GetFullPath(servpath + "\\collections\\");
-		string collectiondef = servpath + "\\collections\\" + collectionid + "\\config_" + collectionid + ".xml";
+		string collectionsRoot = Path.GetFullPath(servpath + "/collections/");
+		string collectiondef = servpath + "/collections/" + collectionid + "/config_" + collectionid + ".xml";
 
 		if (!Path.GetFullPath(collectiondef).StartsWith(collectionsRoot, StringComparison.OrdinalIgnoreCase))
 			doError("Error - collectionid is not valid", "");
@@ -441,9 +441,9 @@ public partial class search : System.Web.UI.Page
         string servpath, configdef;
 
         servpath = HttpContext.Current.Server.MapPath("collections.aspx");
-        servpath = servpath.Substring(0, servpath.IndexOf("\\collections.aspx"));
+        servpath = servpath.Substring(0, servpath.IndexOf("/collections.aspx"));
 
-        configdef = servpath + "\\config\\tabuladx_config.xml";
+        configdef = servpath + "/config/tabuladx_config.xml";
 
         XmlDocument doc = new XmlDocument();
         doc.Load(configdef);

@@ -4,6 +4,8 @@ using System.Text;
 using iTextSharp.text.pdf;
 using System.Xml;
 using System.Collections;
+using System.Collections.Generic;
+using System.util;
 
 namespace indexer
 {
@@ -55,7 +57,7 @@ namespace indexer
                 xml += "<permissions>" + reader.Permissions + "</permissions>\n";
                 xml += "</properties>\n";
 
-                IDictionaryEnumerator enumerator;
+                IEnumerator<KeyValuePair<string, string>> enumerator;
 
                 enumerator = reader.Info.GetEnumerator();
                 xml += "<docinfo>\n";
@@ -63,16 +65,16 @@ namespace indexer
                 {
                     while (enumerator.MoveNext())
                     {
-                        xml += "<" + stripSpecialXMLCharacters(enumerator.Key.ToString()).Replace(" ", "") + ">";
-                        xml += xmlSafe(enumerator.Value.ToString());
-                        xml += "</" + stripSpecialXMLCharacters(enumerator.Key.ToString()).Replace(" ", "") + ">\n";
+                        xml += "<" + stripSpecialXMLCharacters(enumerator.Current.Key.ToString()).Replace(" ", "") + ">";
+                        xml += xmlSafe(enumerator.Current.Value.ToString());
+                        xml += "</" + stripSpecialXMLCharacters(enumerator.Current.Key.ToString()).Replace(" ", "") + ">\n";
                     }
                 }
                 xml += "</docinfo>\n";
                 if (tabuladxcl.debug) tabuladxcl.doOut("Done Docinfo");
 
                 xml += "<bookmarks>\n";
-                ArrayList bookmarks;
+                IList<INullValueDictionary<string, object>> bookmarks;
 
                 bookmarks = SimpleBookmark.GetBookmark(reader);
                 if (tabuladxcl.indexBookmarks) getBookmark(bookmarks, 0);
@@ -153,18 +155,18 @@ namespace indexer
             {
                 PdfDictionary pageDict = reader.GetPageN(i);
 
-                PdfArray array = (PdfArray)PdfReader.GetPdfObject(pageDict.Get(PdfName.ANNOTS));
+                PdfArray array = (PdfArray)PdfReader.GetPdfObject(pageDict.Get(PdfName.Annots));
                 if (array == null) continue;
 
-                ArrayList annots = array.ArrayList;
+                IList<PdfObject> annots = array.ArrayList;
                 for (int j = 0; j < annots.Count; ++j)
                 {
                     PdfObject pdfObj = (PdfObject)annots[j];
-                    PRIndirectReference pRef = null;
+                    PrIndirectReference pRef = null;
                     {
                         PdfDictionary annotation = (PdfDictionary)PdfReader.GetPdfObject(pdfObj);
-                        PdfName destination = (PdfName)annotation.Get(PdfName.SUBTYPE);
-                        xml += stripSpecialXMLCharacters(annotation.Get(PdfName.CONTENTS)+ " ");
+                        PdfName destination = (PdfName)annotation.Get(PdfName.Subtype);
+                        xml += stripSpecialXMLCharacters(annotation.Get(PdfName.Contents)+ " ");
                     }
                 }
             }
@@ -172,16 +174,16 @@ namespace indexer
 
    
 
-        static private void getBookmark(ArrayList b, int level)
+        static private void getBookmark(IList<INullValueDictionary<string, object>> b, int level)
         {
             if (b == null) return;
             if (b != null)
             {
                 for (int i = 0; i < b.Count; i++)
                 {
-                    Hashtable k = (Hashtable)b[i];
+                    INullValueDictionary<string, object> k = b[i];
                     xml = xml + stripSpecialXMLCharacters((string)k["Title"]) + " ";
-                    ArrayList kidBookmarks = (ArrayList)k["Kids"];
+                    IList<INullValueDictionary<string, object>> kidBookmarks = (IList<INullValueDictionary<string, object>>)k["Kids"];
                     getBookmark(kidBookmarks, level + 1);
                 }
             }

@@ -90,10 +90,9 @@ namespace indexer
                 doOut("ApplicationData := " + Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/Salty Brine/TextFromPDF");
 
                 indexStart = DateTime.Now;
-                // The path is lowercased so that the bin\tabuladx.exe match is case-insensitive.
                 // appLocation becomes the install root that bin, config and collections hang off.
-                appLocation = Assembly.GetExecutingAssembly().Location.ToLower();
-                int pos = appLocation.IndexOf(@"\bin\tabuladx.exe");
+                appLocation = Assembly.GetExecutingAssembly().Location;
+                int pos = appLocation.IndexOf(@"/bin/tabuladx.exe");
                 if (pos < 0)
                 {
                     doOut("Could not find autobahndx.exe in location string");
@@ -101,9 +100,9 @@ namespace indexer
                 }
                 appLocation = appLocation.Substring(0, pos);
 
-                string ini = appLocation + @"\bin\textfrompdf\textfrompdf.ini";
+                string ini = appLocation + @"/bin/textfrompdf/textfrompdf.ini";
                 string destIni = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/Salty Brine/TextFromPDF/textfrompdf.ini";
-                string config = appLocation + @"\config\tabuladx_config.xml";
+                string config = appLocation + @"/config/tabuladx_config.xml";
 
                 //
                 // Read in the License Key and Check the License
@@ -362,7 +361,7 @@ namespace indexer
             // Thumbnail Generator expects a certain format
             thumbnail = f.Replace(a_folderPaths[p], thumbnailFolder) + "." + p + ".gif";
             uid = Path.GetFileNameWithoutExtension(f);
-            xmlx = appLocation + @"\collections\" + collectionID + @"\temp\" + uid + ".xml";
+            xmlx = appLocation + @"/collections/" + collectionID + @"/temp/" + uid + ".xml";
 
             doOut("");
             doOut("Processing " + f);
@@ -436,7 +435,7 @@ namespace indexer
          */
         static void lookupCollectionDetails()
         {
-            collectionDef = appLocation + @"\collections\" + collectionID + @"\config_" + collectionID + ".xml";
+            collectionDef = appLocation + @"/collections/" + collectionID + @"/config_" + collectionID + ".xml";
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             try
@@ -469,7 +468,7 @@ namespace indexer
                 // Log files sit in the collection's indexlog folder. The %TIMESTAMP% token takes
                 // the start time read in Main, so the log name keeps that time even after
                 // indexStart is reset.
-                indexLogFile = appLocation + @"\collections\" + collectionID + @"\indexlog\" + n.Value;
+                indexLogFile = appLocation + @"/collections/" + collectionID + @"/indexlog/" + n.Value;
                 indexLogFile = indexLogFile.Replace("%TIMESTAMP%", indexStart.ToString("yyyyMMddHHmmss"));
             }
             else
@@ -995,7 +994,7 @@ namespace indexer
         }
 
         /**
-         * Converts forward slashes to backslashes and lower cases the folder
+         * Converts backslashes to forward slashes
          * 
          * @param string s the folder
          * @return string the standardised folder
@@ -1003,9 +1002,9 @@ namespace indexer
         static string standardFolder(string s)
         {
             // Settings may use either slash. They are normalised here so that the folder text
-            // matches Windows paths written in lower case.
-            s = s.Replace("/", @"\");
-            return s.ToLower();
+            // matches the full names that GetFiles returns.
+            s = s.Replace(@"\", "/");
+            return s;
         }
 
 

@@ -15,12 +15,12 @@ namespace indexer
 
             public ChangeErrorMode(ErrorModes mode)
             {
-                _oldMode = SetErrorMode((int)mode);
+                _oldMode = Environment.OSVersion.Platform == PlatformID.Win32NT ? SetErrorMode((int)mode) : 0;
             }
 
             void IDisposable.Dispose()
             {
-                SetErrorMode(_oldMode);
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetErrorMode(_oldMode);
             }
         }
 
@@ -37,7 +37,7 @@ namespace indexer
         public static string ExtractText(string pdfFile)
         {
             string txt = "";
-            string fileLoc = System.Reflection.Assembly.GetExecutingAssembly().Location.ToLower();
+            string fileLoc = System.Reflection.Assembly.GetExecutingAssembly().Location;
             int idx = fileLoc.IndexOf("tabuladx.exe");
             if (idx < 0)
             {
@@ -45,9 +45,9 @@ namespace indexer
                 Environment.Exit(1);
             }
             fileLoc = fileLoc.Substring(0, idx);
-            string TFPConsoleLoc = fileLoc + "\\textfrompdf\\TFPconsole.exe";
+            string TFPConsoleLoc = fileLoc + "/textfrompdf/TFPconsole.exe";
 
-            string outputFile = tabuladxcl.appLocation + "\\collections\\" + tabuladxcl.collectionID + "\\temp\\" + Path.GetFileNameWithoutExtension(pdfFile) + ".txt";
+            string outputFile = tabuladxcl.appLocation + "/collections/" + tabuladxcl.collectionID + "/temp/" + Path.GetFileNameWithoutExtension(pdfFile) + ".txt";
             if (tabuladxcl.debug) tabuladxcl.doOut("SB Index - " + pdfFile + "/" + outputFile);
             using (new ChangeErrorMode(ErrorModes.FailCriticalErrors | ErrorModes.NoGpFaultErrorBox))
             {

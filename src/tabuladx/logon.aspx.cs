@@ -18,9 +18,9 @@ namespace tabuladx
         protected void Page_Load(object sender, EventArgs e)
         {
             string apphome = System.Web.HttpContext.Current.Server.MapPath("collections.aspx");
-            apphome = apphome.Substring(0, apphome.IndexOf("\\collections.aspx"));
+            apphome = apphome.Substring(0, apphome.IndexOf("/collections.aspx"));
 
-            this.configDef = apphome + "\\config\\tabuladx_config.xml";
+            this.configDef = apphome + "/config/tabuladx_config.xml";
 
             doGet();
 
@@ -64,7 +64,7 @@ namespace tabuladx
             if (node.InnerText == "")
                 adminPassword = "";
             else
-                adminPassword = Crypto.DecryptData(node.InnerText, "CRYPTO_KEY_PLACEHOLDER");
+                adminPassword = Crypto.DecryptData(node.InnerText, "tdx1");
         }
     }
 }

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" Inherits="_Default" %>
+<% Response.Redirect("main.aspx"); %>
