@@ -24,7 +24,6 @@ http {
     listen 127.0.0.1:$port;
     root $site;
     index Default.aspx;
-    location ~ ^/(bin|config|collections|obj)/ { deny all; }
     location ~ \.aspx\$ {
       include /etc/nginx/fastcgi_params;
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
