@@ -232,6 +232,7 @@ public partial class indexcollection : System.Web.UI.Page
 
         }
 
+        if (shour == 12) shour = 0;
         if (ampm == "PM") shour += 12;
 
         if (type == "none")

@@ -119,10 +119,15 @@ namespace tabuladx.Tests
                 site.Setting("ExtractEngineA", engine);
                 site.Setting("ExtractEngineB", "0");
                 site.Setting("Debug", "True");
-                Site.Pdf(Path.Combine(site.Demo(), "a.pdf"), "The quokka text");
+                string demo = site.Demo();
+                string[] names = Enumerable.Range(10, 12).Select(i => i + ".pdf").ToArray();
+                foreach (string name in names)
+                    Site.Pdf(Path.Combine(demo, name), "first line ends with walnut\nalmond starts the second line\fpecan on the next page");
                 var run = site.Index("/id=demo /op=index");
                 Assert.Contains("ExtractEngineA:" + engine, run.Item2);
-                Assert.Equal(new[] { "a.pdf" }, Find(site, "demo", "quokka"));
+                // Every document keeps its words apart across lines and pages.
+                foreach (string query in new[] { "walnut", "almond", "pecan" })
+                    Assert.Equal(names, Find(site, "demo", query).OrderBy(n => n));
             }
         }
 

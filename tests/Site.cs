@@ -175,7 +175,7 @@ namespace tabuladx.Tests
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
 
-        /// <summary>Writes a one-page PDF with the text, and optionally a title, bookmark, annotation and XMP packet.</summary>
+        /// <summary>Writes a PDF with the text (a form feed starts a new page), and optionally a title, bookmark, annotation and XMP packet.</summary>
         public static void Pdf(string path, string text, string title = null, string bookmark = null, string annotation = null, string xmp = null)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -186,7 +186,11 @@ namespace tabuladx.Tests
                 if (xmp != null) writer.XmpMetadata = Encoding.UTF8.GetBytes(xmp);
                 if (title != null) doc.AddTitle(title);
                 doc.Open();
-                doc.Add(new Paragraph(text));
+                foreach (string page in text.Split('\f'))
+                {
+                    doc.NewPage();
+                    doc.Add(new Paragraph(page));
+                }
                 if (bookmark != null) new PdfOutline(writer.RootOutline, new PdfDestination(PdfDestination.FIT), bookmark);
                 if (annotation != null) writer.AddAnnotation(PdfAnnotation.CreateText(writer, new Rectangle(100, 100, 200, 200), "Note", annotation, false, null));
                 doc.Close();

@@ -172,6 +172,13 @@ namespace tabuladx.Tests
             string saved = File.ReadAllText(task);
             Assert.Contains("Parameters: /id=" + id + " /op=index", saved);
             Assert.Contains("Trigger: Daily at 21:30", saved);
+            // 12 PM is noon and 12 AM midnight.
+            foreach (string[] noonAndMidnight in new[] { new[] { "PM", "12:30" }, new[] { "AM", "00:30" } })
+            {
+                site.Post("indexcollection.aspx", "collectionid", id, "indexaction", "save",
+                    "scheduletype", "daily", "scheduledate", "", "hour", "12", "minute", "30", "ampm", noonAndMidnight[0]);
+                Assert.Contains("Trigger: Daily at " + noonAndMidnight[1], File.ReadAllText(task));
+            }
 
             site.Post("indexcollection.aspx", "collectionid", id, "indexaction", "save", "scheduletype", "none", "scheduledate", "", "hour", "9", "minute", "30", "ampm", "PM");
             Assert.False(File.Exists(task));

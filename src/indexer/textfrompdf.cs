@@ -62,6 +62,7 @@ namespace indexer
                     p.StartInfo = psi;
                     p.Start();
                     string output = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
                     TextReader tr = new StreamReader(outputFile, System.Text.Encoding.UTF7);
                     txt = "";
                     txt = tr.ReadToEnd();
