@@ -1,11 +1,13 @@
 // Stand-in for TFPconsole.exe, the outside text extractor that indexer/textfrompdf.cs runs as
-// TFPconsole.exe "<pdf>" "<txt>": writes the text of every page of the PDF to the second file with
-// PdfPig, in the UTF-7 that textfrompdf.cs reads it with. Exits 0, or 1 when the PDF can't be read.
+// TFPconsole.exe "<pdf>" "<txt>": writes the text of every page of the PDF, line by line, to the
+// second file with PdfPig, in the UTF-7 that textfrompdf.cs reads it with. Exits 0, or 1 when the
+// PDF can't be read.
 using System;
 using System.IO;
 using System.Text;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 class TFPconsole
 {
@@ -16,7 +18,7 @@ class TFPconsole
             StringBuilder text = new StringBuilder();
             using (PdfDocument document = PdfDocument.Open(args[0]))
             {
-                foreach (Page page in document.GetPages()) text.AppendLine(page.Text);
+                foreach (Page page in document.GetPages()) text.AppendLine(ContentOrderTextExtractor.GetText(page));
             }
             File.WriteAllText(args[1], text.ToString(), Encoding.UTF7);
             return 0;

@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using System.IO;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace BCL.easyPDF6.Interop.EasyPDFPrinter
 {
@@ -47,7 +48,7 @@ namespace BCL.easyPDF6.Interop.EasyPDFProcessor
             }
         }
 
-        /// <summary>Writes the text of pages firstPage..lastPage (counted from 0), joined by the separator.</summary>
+        /// <summary>Writes the text of pages firstPage..lastPage (counted from 0), each ending in a line break, joined by the separator.</summary>
         public void ExtractText(string pdf, string targetFile, string password, int firstPage, int lastPage, string pageSeparator, prcCodePage codePage)
         {
             ParsingOptions options = new ParsingOptions();
@@ -55,7 +56,7 @@ namespace BCL.easyPDF6.Interop.EasyPDFProcessor
             List<string> pages = new List<string>();
             using (PdfDocument document = PdfDocument.Open(pdf, options))
             {
-                for (int i = firstPage; i <= lastPage; i++) pages.Add(document.GetPage(i + 1).Text);
+                for (int i = firstPage; i <= lastPage; i++) pages.Add(ContentOrderTextExtractor.GetText(document.GetPage(i + 1)) + "\n");
             }
             File.WriteAllText(targetFile, string.Join(pageSeparator, pages));
         }
