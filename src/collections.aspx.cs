@@ -12,7 +12,7 @@ public partial class collections : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        bool AUTHENTICATED = (Session["AUTHENTICATED"] == "Y");
+        bool AUTHENTICATED = ((string)Session["AUTHENTICATED"] == "Y");
         if (!AUTHENTICATED)
         {
             Response.Write("<SCRIPT>parent.location='main.aspx?mode=logon'</SCRIPT>");
@@ -54,7 +54,7 @@ public partial class collections : System.Web.UI.Page
     {
         String collectionName="";
         String status = "";
-        String numDocs = "";
+        String numDocs = "0";
         String lastUpdated = "";
         String lastLogFile = "";
 

@@ -14,7 +14,7 @@ public partial class createcollection : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        bool AUTHENTICATED = (Session["AUTHENTICATED"] == "Y");
+        bool AUTHENTICATED = ((string)Session["AUTHENTICATED"] == "Y");
         if (!AUTHENTICATED)
         {
             Response.Write("<SCRIPT>parent.location='main.aspx?mode=logon'</SCRIPT>");

@@ -10,7 +10,7 @@ public partial class documentation : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        bool AUTHENTICATED = (Session["AUTHENTICATED"] == "Y");
+        bool AUTHENTICATED = ((string)Session["AUTHENTICATED"] == "Y");
         if (!AUTHENTICATED)
         {
             Response.Write("<SCRIPT>parent.location='main.aspx?mode=logon'</SCRIPT>");

@@ -10,32 +10,32 @@ using System.IO;
 
 public partial class editcollection : System.Web.UI.Page
 {
-    public static string collectionName = "";
-    public static string collectionid = "";
-    public static string folderPaths = "";
-    public static string collectionDescription = "";
-    public static string filePattern = "";
-    public static string indexFolder = "";
-    public static string indexBatchSize = "";
-    public static string alwaysOptimize = "";
-    public static string checkDeleted = "";
-    public static string resultsPerPage = "";
-    public static string XSLFile = "";
-    public static string thumbnails = "";
-    public static string thumbnailFolder = "";
-    public static string indexLogging = "";
-    public static string indexLogFile = "";
-    public static string indexDocInfo = "";
-    public static string indexBookmarks = "";
-    public static string indexXMP = "";
-    public static string indexAnnotations = "";
-    public static string XMPFields = "";
-    public static string collectionDef = "";
-    public static bool debug = false;
+    public string collectionName = "";
+    public string collectionid = "";
+    public string folderPaths = "";
+    public string collectionDescription = "";
+    public string filePattern = "";
+    public string indexFolder = "";
+    public string indexBatchSize = "";
+    public string alwaysOptimize = "";
+    public string checkDeleted = "";
+    public string resultsPerPage = "";
+    public string XSLFile = "";
+    public string thumbnails = "";
+    public string thumbnailFolder = "";
+    public string indexLogging = "";
+    public string indexLogFile = "";
+    public string indexDocInfo = "";
+    public string indexBookmarks = "";
+    public string indexXMP = "";
+    public string indexAnnotations = "";
+    public string XMPFields = "";
+    public string collectionDef = "";
+    public bool debug = false;
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        bool AUTHENTICATED = (Session["AUTHENTICATED"] == "Y");
+        bool AUTHENTICATED = ((string)Session["AUTHENTICATED"] == "Y");
         if (!AUTHENTICATED)
         {
             Response.Write("<SCRIPT>parent.location='main.aspx?mode=logon'</SCRIPT>");
@@ -78,6 +78,11 @@ public partial class editcollection : System.Web.UI.Page
         string apphome = System.Web.HttpContext.Current.Server.MapPath("collections.aspx");
         apphome = apphome.Substring(0, apphome.IndexOf("/collections.aspx"));
         collectionDef = apphome + "/collections" + "/" + collectionid + "/config_" + collectionid + ".xml";
+        if (Path.GetDirectoryName(Path.GetFullPath(apphome + "/collections/" + collectionid).TrimEnd('/')) != Path.GetFullPath(apphome + "/collections"))
+        {
+            Response.Write("<SCRIPT>alert('Error - collectionid is not valid');</SCRIPT>");
+            Response.End();
+        }
 
         if (commdelete != null)
         {
@@ -135,25 +140,25 @@ public partial class editcollection : System.Web.UI.Page
         indexAnnotations = ((string)Request.Form["indexAnnotations"] != null) ? "true" : "false";
         XMPFields = (string)Request.Form["XMPFields"];
 
-        folderPaths = folderPaths.Replace("\r\n", ";");
+        folderPaths = folderPaths.Replace("\r\n", ";").TrimEnd(';');
         string[] arrFolders = folderPaths.Split(';');
         for (int i = 0; i < arrFolders.Length; i++)
         {
             if (!System.IO.Directory.Exists(arrFolders[i]))
             {
-                Response.Write("<script>alert('Folder Path " + arrFolders[i].Replace("\\", "\\\\") + " Does Not Exist');</script>");
+                Response.Write("<script>alert('Folder Path " + HttpUtility.JavaScriptStringEncode(arrFolders[i]) + " Does Not Exist');</script>");
                 return false;
             }
         }
 
         if (!System.IO.Directory.Exists(indexFolder))
         {
-            Response.Write("<script>alert('Index Folder " + indexFolder.Replace("\\", "\\\\") + " Does Not Exist');</script>");
+            Response.Write("<script>alert('Index Folder " + HttpUtility.JavaScriptStringEncode(indexFolder) + " Does Not Exist');</script>");
             return false;
         }
-        if (!System.IO.Directory.Exists(thumbnailFolder))
+        if (thumbnails == "true" && !System.IO.Directory.Exists(thumbnailFolder))
         {
-            Response.Write("<script>alert('Thumbnail Folder " + thumbnailFolder.Replace("\\", "\\\\") + " Does Not Exist');</script>");
+            Response.Write("<script>alert('Thumbnail Folder " + HttpUtility.JavaScriptStringEncode(thumbnailFolder) + " Does Not Exist');</script>");
             return false;
         }
 
@@ -247,7 +252,7 @@ public partial class editcollection : System.Web.UI.Page
         return true;
 
     }
-    private static void getConfig()
+    private void getConfig()
     {
         //get the config xml
         XmlDocument xmlDoc = new XmlDocument();

@@ -28,7 +28,7 @@ public partial class indexcollection : System.Web.UI.Page
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        if (Session["AUTHENTICATED"] != "Y")
+        if ((string)Session["AUTHENTICATED"] != "Y")
         {
             Response.Write("<SCRIPT>parent.location='main.aspx?mode=logon'</SCRIPT>");
             Response.End();
@@ -45,6 +45,11 @@ public partial class indexcollection : System.Web.UI.Page
 
         tabuladxEXE = servpath + "/bin/tabuladx.exe";
         collectionDef = servpath + "/collections/" + collectionid + "/config_" + collectionid + ".xml";
+        if (System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(servpath + "/collections/" + collectionid).TrimEnd('/')) != System.IO.Path.GetFullPath(servpath + "/collections"))
+        {
+            Response.Write("<SCRIPT>alert('Error - collectionid is not valid');</SCRIPT>");
+            Response.End();
+        }
 
         
         Response.Write("<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\">");
@@ -198,11 +203,12 @@ public partial class indexcollection : System.Web.UI.Page
         catch (System.ArgumentException)
         {
             Response.Write("Task name already exists");
+            sts.Dispose();
             return;
         }
 
         oTask.ApplicationName = tabuladxEXE;
-        oTask.Parameters = "/id=" + collectionid + " /op=index";
+        oTask.Parameters = "/id=\"" + collectionid.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" /op=index";
         oTask.Comment = "Tabula DX indexing for Collection " + collectionid;
 
         if (indexUsername != "") oTask.SetAccountInformation(indexUsername, indexUserPassword);
@@ -286,6 +292,7 @@ public partial class indexcollection : System.Web.UI.Page
             Response.Write("<script>alert('Schedule Updated');</script>");
 
             oTask.Close();
+            sts.Dispose();
         }
 
 
@@ -312,7 +319,7 @@ public partial class indexcollection : System.Web.UI.Page
         }
 
         oTask.ApplicationName=tabuladxEXE;
-		oTask.Parameters="/id=" + collectionid + " /op=index";
+		oTask.Parameters="/id=\"" + collectionid.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" /op=index";
 		oTask.Comment = "Tabula DX indexing for Collection " + collectionid;
 
         if (indexUsername != "") oTask.SetAccountInformation(indexUsername, indexUserPassword);
@@ -353,7 +360,7 @@ public partial class indexcollection : System.Web.UI.Page
         }
 
         oTask.ApplicationName=tabuladxEXE;
-		oTask.Parameters="/id=" + collectionid + " /op=clear";
+		oTask.Parameters="/id=\"" + collectionid.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" /op=clear";
 		oTask.Comment = "Tabula DX Clearing Collection " + collectionid;
 
         if (indexUsername != "") oTask.SetAccountInformation(indexUsername, indexUserPassword);
@@ -393,7 +400,7 @@ public partial class indexcollection : System.Web.UI.Page
         }
 
         oTask.ApplicationName = tabuladxEXE;
-        oTask.Parameters = "/id=" + collectionid + " /op=index";
+        oTask.Parameters = "/id=\"" + collectionid.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" /op=index";
         oTask.Comment = "Tabula DX indexing for Collection " + collectionid;
         oTask.SetAccountInformation("INDEX_USER_PLACEHOLDER", "INDEX_PASSWORD_PLACEHOLDER");
 
