@@ -39,8 +39,8 @@ public partial class render : System.Web.UI.Page
                 Response.Clear();
 
                 HttpContext.Current.Response.ContentType = "text/html";
-                Response.Write("Could not render " + Request["img"]);
-                Response.Write("<BR>Error : " + exp.Message);
+                Response.Write("Could not render " + HttpUtility.HtmlEncode(Request["img"]));
+                Response.Write("<BR>Error : " + HttpUtility.HtmlEncode(exp.Message));
                 Response.End();
             }
 
@@ -56,8 +56,8 @@ public partial class render : System.Web.UI.Page
                 Response.Clear();
 
                 HttpContext.Current.Response.ContentType = "text/html";
-                Response.Write("Could not render " + Request["doc"]);
-                Response.Write("<BR>Error : " + exp.Message);
+                Response.Write("Could not render " + HttpUtility.HtmlEncode(Request["doc"]));
+                Response.Write("<BR>Error : " + HttpUtility.HtmlEncode(exp.Message));
                 Response.End();
             }
 
@@ -73,8 +73,8 @@ public partial class render : System.Web.UI.Page
                 Response.Clear();
 
                 HttpContext.Current.Response.ContentType = "text/html";
-                Response.Write("Could not render " + Request["txt"]);
-                Response.Write("<BR>Error : " + exp.Message);
+                Response.Write("Could not render " + HttpUtility.HtmlEncode(Request["txt"]));
+                Response.Write("<BR>Error : " + HttpUtility.HtmlEncode(exp.Message));
                 Response.End();
             }
         }
@@ -84,6 +84,7 @@ public partial class render : System.Web.UI.Page
     }
     public static void renderTxt(String txtdoc)
     {
+        if (!System.IO.Path.GetFullPath(txtdoc).StartsWith(HttpContext.Current.Server.MapPath("collections") + "/")) throw new UnauthorizedAccessException("The file is not in the collections folder");
         HttpContext.Current.Response.ContentType = "text/plain";
         HttpContext.Current.Response.WriteFile(txtdoc);
         return;
@@ -91,6 +92,7 @@ public partial class render : System.Web.UI.Page
 
     public static void renderDoc(String doc)
     {
+        if (!inCollectionFolder(doc, "folderpaths")) throw new UnauthorizedAccessException("The file is not in a collection's folder paths");
         HttpContext.Current.Response.ContentType = "Application/pdf";
         HttpContext.Current.Response.WriteFile(doc);
         return;
@@ -98,22 +100,24 @@ public partial class render : System.Web.UI.Page
 
     public static void renderImage(String img)
     {
+        if (!inCollectionFolder(img, "thumbnailfolder")) throw new UnauthorizedAccessException("The file is not in a collection's thumbnail folder");
         if (resizeThumbnails)
         {
             int height;
             int width;
             int newHeight;
 
-            System.Drawing.Image image = System.Drawing.Image.FromFile(img);
+            using (System.Drawing.Image image = System.Drawing.Image.FromFile(img))
+            {
+                width = image.Width;
+                height = image.Height;
 
-            width = image.Width;
-            height = image.Height;
+                newHeight = (int)(((float)resizeThumbnailWidth) * (float)height / width);
 
-            newHeight = (int)(((float)resizeThumbnailWidth) * (float)height / width);
-
-            HttpContext.Current.Response.ContentType = "image/jpeg";
-            ImageResizer(image, resizeThumbnailWidth, newHeight).Save(HttpContext.Current.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
-            image.Dispose();
+                HttpContext.Current.Response.ContentType = "image/jpeg";
+                using (System.Drawing.Image resized = ImageResizer(image, resizeThumbnailWidth, newHeight))
+                    resized.Save(HttpContext.Current.Response.OutputStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
         }
         else
         {
@@ -125,6 +129,28 @@ public partial class render : System.Web.UI.Page
             catch { }
         }
         return;
+    }
+
+    /// <summary>
+    /// True when the file lies in a folder that a collection's config names under the element
+    /// (folder paths are separated by ';').
+    /// </summary>
+    private static bool inCollectionFolder(String file, String element)
+    {
+        String collections = HttpContext.Current.Server.MapPath("collections");
+        String full = System.IO.Path.GetFullPath(file);
+        foreach (String dir in System.IO.Directory.GetDirectories(collections))
+        {
+            String config = dir + "/config_" + System.IO.Path.GetFileName(dir) + ".xml";
+            if (!System.IO.File.Exists(config)) continue;
+            System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
+            xmlDoc.Load(config);
+            System.Xml.XmlNode node = xmlDoc.SelectSingleNode("/collection/" + element);
+            if (node == null) continue;
+            foreach (String folder in node.InnerText.Split(';'))
+                if (folder.Trim() != "" && full.StartsWith(System.IO.Path.GetFullPath(folder.Trim()).TrimEnd('/') + "/")) return true;
+        }
+        return false;
     }
 
     public static System.Drawing.Image ImageResizer(System.Drawing.Image origImage, int intNewWidth, int intNewHeight)
@@ -140,6 +166,7 @@ public partial class render : System.Web.UI.Page
         objGraphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
 
         objGraphics.DrawImage(origImage, 0, 0, intNewWidth, intNewHeight);
+        objGraphics.Dispose();
 
         return (newImage);
 

@@ -31,17 +31,17 @@ public partial class search : System.Web.UI.Page
 
     private int hitcount = 0;
     private int resultstart = 1;
-    private int resultend = resultsPerPage;
+    private int resultend;
     private static Analyzer analyzer = new StandardAnalyzer();
-    private static string xslFile = "";
-    private static string indexDirectory = "";
-    private static string thumbNailsString = "";
-    private static bool thumbNailsBool = false;
+    private string xslFile = "";
+    private string indexDirectory = "";
+    private string thumbNailsString = "";
+    private bool thumbNailsBool = false;
 
-    private static bool isTrial = true;
-    private static string collectiondescription = "";
+    private bool isTrial = true;
+    private string collectiondescription = "";
 
-    private static int resultsPerPage = 10;
+    private int resultsPerPage = 10;
 
 
     //configuration parameters - see config file
@@ -54,6 +54,8 @@ public partial class search : System.Web.UI.Page
 
 
     private string[] resultfieldsArray;
+
+    private IndexSearcher searcher;
 
     protected void Page_Load(object sender, EventArgs e)
     {
@@ -130,8 +132,9 @@ public partial class search : System.Web.UI.Page
 
         try
         {
-            if (Request["xslFile"] != null) xslFile = Request["xslfile"];
-            if (Request["indexDirectory"] != null) indexDirectory = Request["indexdirectory"];
+            // A stylesheet must be a file of the site ("xml": none) and an index a folder under collections.
+            if (Request["xslFile"] != null && (Request["xslfile"].ToLower() == "xml" || File.Exists(Server.MapPath(Request["xslfile"])))) xslFile = Request["xslfile"];
+            if (Request["indexDirectory"] != null && Path.GetFullPath(Request["indexdirectory"]).StartsWith(Server.MapPath("collections") + "/")) indexDirectory = Request["indexdirectory"];
 
             if (Request["thumbnails"] != null) thumbNailsString = Request["thumbnails"];
             if (Request["resultsPerPage"] != null) resultsPerPage = Convert.ToInt32(Request["resultsPerPage"]);
@@ -187,7 +190,7 @@ public partial class search : System.Web.UI.Page
 
         Hits hits = null;
         Query q = null;
-        IndexSearcher searcher = new IndexSearcher(indexDirectory);
+        searcher = new IndexSearcher(indexDirectory);
 
         if (query != "")
         {
@@ -231,7 +234,7 @@ public partial class search : System.Web.UI.Page
 		resultdoc = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
 
 		if (xslFile.ToLower() != "xml")
-			resultdoc = "<?xml-stylesheet type=\"text/xsl\" href=\"" + System.Security.SecurityElement.Escape(xslFile) + "\" ?>";
+			resultdoc += "<?xml-stylesheet type=\"text/xsl\" href=\"" + System.Security.SecurityElement.Escape(xslFile) + "\" ?>";
 
 
 		//split the resultfields and build resultdoc from them
@@ -239,7 +242,7 @@ public partial class search : System.Web.UI.Page
 
 		resultdoc += "<search>";
 		resultdoc += "<collectionid>" + System.Security.SecurityElement.Escape(collectionid) + "</collectionid>";
-        resultdoc += "<collectiondescription>" + collectiondescription + "</collectiondescription>";
+        resultdoc += "<collectiondescription>" + System.Security.SecurityElement.Escape(collectiondescription) + "</collectiondescription>";
 		resultdoc += "<query>" + System.Security.SecurityElement.Escape( query) + "</query>";
 		resultdoc += "<resultfields>" + System.Security.SecurityElement.Escape(resultfields) + "</resultfields>";
 
@@ -293,7 +296,7 @@ public partial class search : System.Web.UI.Page
 				if (resultfieldsArray[r] == "path")
 				{
 					resultdoc += "<path>" + HttpUtility.UrlEncode(doc.Get(resultfieldsArray[r])) + "</path>";
-                    resultdoc += "<upath>" + doc.Get(resultfieldsArray[r]).Replace("&","") + "</upath>";
+                    resultdoc += "<upath>" + System.Security.SecurityElement.Escape(doc.Get(resultfieldsArray[r]).Replace("&","")) + "</upath>";
 				}
 				else if (resultfieldsArray[r] == "highlight")
 				{
@@ -313,7 +316,7 @@ public partial class search : System.Web.UI.Page
                         else val = doc.Get("contents");
 
                     }
-                    resultdoc += "<" + resultfieldsArray[r] + ">" + val + "</" + resultfieldsArray[r] + ">";
+                    resultdoc += "<" + resultfieldsArray[r] + ">" + System.Security.SecurityElement.Escape(val) + "</" + resultfieldsArray[r] + ">";
 
                 }
 
@@ -323,7 +326,7 @@ public partial class search : System.Web.UI.Page
                     if (val != "")
                     { 
                         string fieldName = XmlConvert.EncodeLocalName(resultfieldsArray[r]);
-                        resultdoc += "<" + fieldName + ">" + val + "</" + fieldName + ">";
+                        resultdoc += "<" + fieldName + ">" + System.Security.SecurityElement.Escape(val) + "</" + fieldName + ">";
                     }
                 }
 
@@ -341,6 +344,12 @@ public partial class search : System.Web.UI.Page
         searcher.Close();
 
 		Response.End();
+    }
+
+    /// <summary>Closes the index searcher, also when the response ended early or a step threw.</summary>
+    protected void Page_Unload(object sender, EventArgs e)
+    {
+        if (searcher != null) searcher.Close();
     }
 
     private static string highlight(Document doc, Query query)
@@ -369,7 +378,7 @@ public partial class search : System.Web.UI.Page
 
         string resultdoc = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
         if (xslFile.ToLower() != "xml")
-            resultdoc = "<?xml-stylesheet type=\"text/xsl\" href=\"" + System.Security.SecurityElement.Escape(xslFile) + "\" ?>";
+            resultdoc += "<?xml-stylesheet type=\"text/xsl\" href=\"" + System.Security.SecurityElement.Escape(xslFile) + "\" ?>";
 
         resultdoc += "<searchresults>";
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -53,6 +54,28 @@ namespace tabuladx.Tests
             site.Set(id, "folderpaths", folder);
             Assert.Equal(0, site.Index("/id=" + id + " /op=index").Item1);
             return id;
+        }
+
+        /// <summary>Fetches the pages at once, each for a signed-in visitor of its own.</summary>
+        string[] AtOnce(params string[] paths)
+        {
+            HttpClient[] visitors = paths.Select(p => new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })).ToArray();
+            foreach (HttpClient visitor in visitors) visitor.GetStringAsync(site.Url + "logon.aspx").Wait();
+            return System.Threading.Tasks.Task.WhenAll(paths.Select((p, i) => visitors[i].GetStringAsync(site.Url + p))).Result;
+        }
+
+        /// <summary>How many files under the folder the processes here hold open or mapped.</summary>
+        static int OpenFiles(string folder)
+        {
+            System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo("bash", "-c \"(ls -l /proc/*/fd; cat /proc/*/maps) 2>/dev/null | grep -c '" + folder + "/'\"");
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
+            {
+                string count = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return Convert.ToInt32(count.Trim());
+            }
         }
 
         XmlDocument Search(string query)
@@ -117,6 +140,8 @@ namespace tabuladx.Tests
             foreach (string sub in new[] { "temp", "indexlog", "index", "thumbnails" }) Assert.True(Directory.Exists(Path.Combine(dir, sub)));
             Assert.Equal(Convert.ToInt32(id) + 1, Convert.ToInt32(AppConfig("nextcollectionid")));
             Assert.Equal(dir + "/index", site.Get(id, "indexfolder"));
+            // A config without a document count is listed too.
+            site.Set(id, "numdocuments", "");
             Assert.Contains("collectionid=" + id + ">Collection " + id + "</a></td><td>Created</td>", site.Page("collections.aspx"));
 
             Assert.Contains("name=\"indexFolder\" size=\"60\" value=\"" + dir + "/index\"", site.Page("editcollection.aspx?collectionid=" + id));
@@ -131,10 +156,18 @@ namespace tabuladx.Tests
             Assert.Equal("urn:a:b,c;urn:d:e,f", site.Get(id, "xmpfields"));
             Assert.Equal("Reports|7|false|true", site.Get(id, "collectionname") + "|" + site.Get(id, "resultsperpage") + "|" + site.Get(id, "thumbnails") + "|" + site.Get(id, "indexxmp"));
 
-            form[7] = "/no/such/Folder";
-            Assert.Contains("alert('Folder Path /no/such/Folder Does Not Exist')", site.Post("editcollection.aspx?collectionid=" + id, form));
+            form[7] = "/no/such/Bob's Folder";
+            Assert.Contains("alert('Folder Path /no/such/Bob\\u0027s Folder Does Not Exist')", site.Post("editcollection.aspx?collectionid=" + id, form));
             Assert.Equal(site.Root + ";" + site.Dir, site.Get(id, "folderpaths"));
 
+            // Visitors editing two collections at once each see their own.
+            string other = NewCollection();
+            string[] pages = AtOnce(Enumerable.Range(0, 48).Select(i => "editcollection.aspx?collectionid=" + (i % 2 == 0 ? id : other)).ToArray());
+            for (int i = 0; i < pages.Length; i++)
+                Assert.Contains("name=\"collectionName\" size=\"60\" value=\"" + (i % 2 == 0 ? "Reports" : "Collection " + other) + "\"", pages[i]);
+
+            Assert.Contains("collectionid is not valid", site.Post("editcollection.aspx", "collectiondelete", "Delete"));
+            Assert.True(Directory.Exists(dir));
             Assert.Contains("Collection Deleted", site.Post("editcollection.aspx?collectionid=" + id, "collectionid", id, "collectiondelete", "Delete"));
             Assert.False(Directory.Exists(dir));
         }
@@ -170,7 +203,7 @@ namespace tabuladx.Tests
             Assert.Equal("daily|9|30|PM", site.Get(id, "schedule/scheduletype") + "|" + site.Get(id, "schedule/schedulehour") + "|" +
                 site.Get(id, "schedule/scheduleminute") + "|" + site.Get(id, "schedule/scheduleampm"));
             string saved = File.ReadAllText(task);
-            Assert.Contains("Parameters: /id=" + id + " /op=index", saved);
+            Assert.Contains("Parameters: /id=\"" + id + "\" /op=index", saved);
             Assert.Contains("Trigger: Daily at 21:30", saved);
             // 12 PM is noon and 12 AM midnight.
             foreach (string[] noonAndMidnight in new[] { new[] { "PM", "12:30" }, new[] { "AM", "00:30" } })
@@ -193,7 +226,12 @@ namespace tabuladx.Tests
             Assert.Equal("2", first.SelectSingleNode("//hits").InnerText);
             Assert.Equal("1", first.SelectSingleNode("//resultend").InnerText);
             Assert.NotNull(first.SelectSingleNode("//result/highlight/B[.='zebra']"));
-            Assert.Contains("href=\"search.xsl\"", first.FirstChild.OuterXml);
+            Assert.IsType<XmlDeclaration>(first.FirstChild);
+            Assert.Contains("href=\"search.xsl\"", first.FirstChild.NextSibling.OuterXml);
+            // A request's own index folder or stylesheet outside the site is not taken.
+            XmlDocument own = Search("collectionid=" + id + "&query=zebra&indexdirectory=" + Uri.EscapeDataString(site.Root) + "&xslfile=nosuch.xsl");
+            Assert.Equal("2", own.SelectSingleNode("//hits").InnerText);
+            Assert.Contains("href=\"search.xsl\"", own.FirstChild.NextSibling.OuterXml);
             XmlDocument second = Search("collectionid=" + id + "&query=zebra&resultstart=2");
             Assert.Equal("2", second.SelectSingleNode("//result/row").InnerText);
             Assert.NotEqual(first.SelectSingleNode("//upath").InnerText, second.SelectSingleNode("//upath").InnerText);
@@ -202,6 +240,26 @@ namespace tabuladx.Tests
             Assert.Equal("error", Search("query=zebra").SelectSingleNode("//searchstatus").InnerText);
             Assert.Contains("Cannot parse &#39;zebra AND (&#39;", site.Page("search.aspx?collectionid=" + id + "&query=zebra+AND+("));
             Assert.Equal("3", Search("collectionid=" + id + "&query=zebra+giraffe").SelectSingleNode("//hits").InnerText);
+            // Every search, also one that ends early, closes the index.
+            Assert.Equal(0, OpenFiles(site.Get(id, "indexfolder")));
+
+            // Searches of two collections at once each read their own.
+            string other = Indexed("zebra");
+            string[] pages = AtOnce(Enumerable.Range(0, 16).Select(i => "search.aspx?query=zebra&collectionid=" + (i % 2 == 0 ? id : other)).ToArray());
+            for (int i = 0; i < pages.Length; i++) Assert.Contains("<hits>" + (i % 2 == 0 ? 2 : 1) + "</hits>", pages[i]);
+
+            // Titles, highlights and other fields keep their markup characters as text.
+            string marked = NewCollection();
+            IndexWriter writer = new IndexWriter(site.Get(marked, "indexfolder"), new StandardAnalyzer(), false);
+            Document doc = new Document();
+            doc.Add(Field.Text("contents", "Q&A <draft> okapi"));
+            doc.Add(Field.Text("title", "Q&A <draft>"));
+            doc.Add(Field.Keyword("path", "/x/Q&A.pdf"));
+            doc.Add(Field.Keyword("project", "R&D"));
+            writer.AddDocument(doc);
+            writer.Close();
+            XmlNode result = Search("collectionid=" + marked + "&query=okapi&resultfields=highlight,path,title,project").SelectSingleNode("//result");
+            Assert.Equal("Q&A <draft> okapi|Q&A <draft>|R&D", result["highlight"].InnerText + "|" + result["title"].InnerText + "|" + result["project"].InnerText);
 
         }
 
@@ -253,6 +311,15 @@ namespace tabuladx.Tests
             string log = Regex.Match(site.Page("collections.aspx"), "collectionid=" + id + ">.*?render.aspx\\?txt=([^']*)'").Groups[1].Value;
             Assert.Equal(site.Get(id, "lastlogfile"), log);
             Assert.Contains("Process Start Time", site.Page("render.aspx?txt=" + Uri.EscapeDataString(log)));
+
+            // Files outside the collections' folders are not sent.
+            string outside = Path.Combine(site.Root, "Outside");
+            Site.Pdf(Path.Combine(outside, "a.pdf"), "pangolin");
+            File.WriteAllText(Path.Combine(outside, "a.txt"), "private");
+            File.Copy(Path.Combine(site.Collection(id), "thumbnails", "doc0.pdf.0.gif"), Path.Combine(outside, "a.gif"));
+            foreach (string query in new[] { "doc=a.pdf", "txt=a.txt", "img=a.gif" })
+                Assert.Contains("Could not render " + outside, site.Page("render.aspx?" + query.Replace("=", "=" + Uri.EscapeDataString(outside + "/"))));
+            Assert.Contains("Could not render Q&amp;A draft.pdf", site.Page("render.aspx?doc=" + Uri.EscapeDataString("Q&A draft.pdf")));
         }
 
         [Fact]

@@ -96,14 +96,14 @@ namespace SearchBlackBox.Luca.Search.Highlight
         }
     }
 
-    /// <summary>Picks the best fragments of a text and wraps the matches in &lt;B&gt; &lt;/B&gt;.</summary>
+    /// <summary>Picks the best fragments of a text, escapes their markup characters and wraps the matches in &lt;B&gt; &lt;/B&gt;.</summary>
     public class Highlighter
     {
         private readonly Lucene.Net.Search.Highlight.Highlighter inner;
 
         public Highlighter(QueryScorer scorer)
         {
-            inner = new Lucene.Net.Search.Highlight.Highlighter(new Lucene.Net.Search.Highlight.SimpleHTMLFormatter("<B>", "</B>"), scorer.Inner);
+            inner = new Lucene.Net.Search.Highlight.Highlighter(new Lucene.Net.Search.Highlight.SimpleHTMLFormatter("<B>", "</B>"), new Lucene.Net.Search.Highlight.SimpleHTMLEncoder(), scorer.Inner);
         }
 
         public void SetTextFragmenter(SimpleFragmenter fragmenter)
