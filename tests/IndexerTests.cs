@@ -34,8 +34,11 @@ namespace tabuladx.Tests
                 string demo = site.Demo();
                 Site.Pdf(Path.Combine(demo, "Reports", "Alpha.pdf"), "The zebra report");
                 File.WriteAllText(Path.Combine(demo, "broken.pdf"), "not a pdf");
+                // A folder path that can't be read is skipped.
+                site.Set("demo", "folderpaths", demo + ";" + Path.Combine(site.Root, "Missing"));
                 var run = site.Index("/id=demo /op=index");
                 Assert.Equal(0, run.Item1);
+                Assert.Contains("Could not open folder  : " + Path.Combine(site.Root, "Missing"), run.Item2);
                 Assert.Contains("Error Processing " + Path.Combine(demo, "broken.pdf") + " : skipping file", run.Item2);
                 Assert.Equal(new[] { "Alpha.pdf" }, Find(site, "demo", "zebra"));
                 Assert.Equal("Indexed", site.Get("demo", "collectionstatus"));
@@ -52,7 +55,7 @@ namespace tabuladx.Tests
             using (Site site = new Site())
             {
                 string demo = site.Demo();
-                string a = Path.Combine(demo, "a.pdf"), b = Path.Combine(demo, "b.pdf");
+                string a = Path.Combine(demo, "R&D's a.pdf"), b = Path.Combine(demo, "b.pdf");
                 Site.Pdf(a, "first lemur");
                 Site.Pdf(b, "second lemur");
                 site.Index("/id=demo /op=index");
@@ -62,7 +65,7 @@ namespace tabuladx.Tests
                 File.Delete(b);
                 var run = site.Index("/id=demo /op=index");
                 Assert.Contains("UPDATE : File:" + a, run.Item2);
-                Assert.Equal(new[] { "a.pdf" }, Find(site, "demo", "okapi OR lemur"));
+                Assert.Equal(new[] { "R&D's a.pdf" }, Find(site, "demo", "okapi OR lemur"));
                 var again = site.Index("/id=demo /op=index");
                 Assert.Contains("NO UPDATE : File:" + a, again.Item2);
             }
@@ -122,11 +125,11 @@ namespace tabuladx.Tests
                 string demo = site.Demo();
                 string[] names = Enumerable.Range(10, 12).Select(i => i + ".pdf").ToArray();
                 foreach (string name in names)
-                    Site.Pdf(Path.Combine(demo, name), "first line ends with walnut\nalmond starts the second line\fpecan on the next page");
+                    Site.Pdf(Path.Combine(demo, name), "first line ends with walnut\nalmond starts the second line\fpecan on the next café page");
                 var run = site.Index("/id=demo /op=index");
                 Assert.Contains("ExtractEngineA:" + engine, run.Item2);
                 // Every document keeps its words apart across lines and pages.
-                foreach (string query in new[] { "walnut", "almond", "pecan" })
+                foreach (string query in new[] { "walnut", "almond", "pecan", "café" })
                     Assert.Equal(names, Find(site, "demo", query).OrderBy(n => n));
             }
         }
@@ -173,12 +176,14 @@ namespace tabuladx.Tests
         [Fact]
         public void ArgumentForms()
         {
-            Arguments args = new Arguments(new[] { "/id=Demo", "-op:index", "--debug", "-name", "'Quoted value'", "/flag" });
+            Arguments args = new Arguments(new[] { "/id=Demo", "-op:index", "--debug", "-name", "'Quoted value'", "/flag", "-folder", "C:\\Docs", "-url", "http://host/a=b" });
             Assert.Equal("Demo", args["id"]);
             Assert.Equal("index", args["op"]);
             Assert.Equal("true", args["debug"]);
             Assert.Equal("Quoted value", args["name"]);
             Assert.Equal("true", args["flag"]);
+            Assert.Equal("C:\\Docs", args["folder"]);
+            Assert.Equal("http://host/a=b", args["url"]);
             Assert.Null(args["other"]);
         }
 
@@ -189,13 +194,16 @@ namespace tabuladx.Tests
             Directory.CreateDirectory(dir);
             try
             {
-                // Laid out as genixml writes it. A URI with colons is split at its last one; values
-                // come from element text and attributes.
-                tabuladxcl.xmpFields = "urn:tdx:ns:project,proj;urn:tdx:ns:rating,stars;urn:other:project,never";
+                // genixml's sections, here with no whitespace between elements. A URI with colons is
+                // split at its last one; values come from element text and attributes, and a prefix
+                // may be declared again.
+                tabuladxcl.xmpFields = "urn:tdx:ns:project,proj;urn:tdx:ns:rating,stars;urn:other:project,never;urn:tdx:ns:code,code;urn:tdx:ns:author,writer";
                 string xml = Path.Combine(dir, "a.xml");
-                File.WriteAllText(xml, "<pdfdocument>\n<properties><path>/x/a.pdf</path></properties>\n<xmlmetadata>\n" +
-                    "<rdf:Description xmlns:rdf=\"r\" xmlns:T=\"urn:tdx:ns\" T:rating=\"five\">\n<T:project>Nebula</T:project></rdf:Description>" +
-                    "\n</xmlmetadata>\n<content>body</content></pdfdocument>\n");
+                File.WriteAllText(xml, "<pdfdocument><properties><path>/x/a.pdf</path><pages>3</pages></properties>" +
+                    "<docinfo><Title>Dune</Title><Author>Ann</Author></docinfo><xmlmetadata>" +
+                    "<rdf:RDF xmlns:rdf=\"r\"><rdf:Description xmlns:T=\"urn:tdx:ns\" T:rating=\"five\"><T:project rdf:parseType=\"Literal\">Nebula</T:project>" +
+                    "<T:group><T:code>X1</T:code></T:group></rdf:Description><rdf:Description xmlns:T=\"urn:tdx:ns\"><T:author>Bea</T:author></rdf:Description>" +
+                    "</rdf:RDF></xmlmetadata><content>body</content></pdfdocument>\n");
                 IndexWriter writer = new IndexWriter(dir, new StandardAnalyzer(), true);
                 xmpIndex.indexFile(writer, xml);
                 writer.Close();
@@ -204,6 +212,7 @@ namespace tabuladx.Tests
                 Assert.Equal("Nebula", doc.Get("proj"));
                 Assert.Equal("five", doc.Get("stars"));
                 Assert.Null(doc.Get("never"));
+                Assert.Equal("X1|Bea|3|Ann|body", doc.Get("code") + "|" + doc.Get("writer") + "|" + doc.Get("pages") + "|" + doc.Get("author") + "|" + doc.Get("contents"));
                 searcher.Close();
             }
             finally

@@ -103,6 +103,7 @@ namespace tabuladx.Tests
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = AppData;
+            psi.EnvironmentVariables["LANG"] = "C.UTF-8";
             return psi;
         }
 

@@ -47,8 +47,8 @@ namespace indexer
                 xml += "<collectionid>" + tabuladxcl.collectionID + "</collectionid>\n";
                 xml += "<docid></docid>\n";
                 xml += "<indextime>" + ts + "</indextime>\n";
-                xml += "<path>" + xmlSafe(pdfFile) + "</path>\n";
-                xml += "<thumbnailpath>" + xmlSafe(thumbNailFileName) + "</thumbnailpath>\n";
+                xml += "<path>" + tabuladxcl.xmlSafe(pdfFile) + "</path>\n";
+                xml += "<thumbnailpath>" + tabuladxcl.xmlSafe(thumbNailFileName) + "</thumbnailpath>\n";
                 xml += "<pages>" + reader.NumberOfPages.ToString() + "</pages>\n";
                 xml += "<filesize>" + reader.FileLength.ToString() + "</filesize>\n";
                 xml += "<wincreated>" + formatDate(dt) + "</wincreated>\n";
@@ -265,7 +265,8 @@ namespace indexer
                     (ch == 0xD /* == '\r' == 13  */) ||
                     ((ch >= 0x20) && (ch <= 0xD7FF)) ||
                     ((ch >= 0xE000) && (ch <= 0xFFFD)) ||
-                    ((ch >= 0x10000) && (ch <= 0x10FFFF)))
+                    // #x10000 through #x10FFFF come as a high and a low surrogate
+                    char.IsSurrogatePair(s, i) || (i > 0 && char.IsSurrogatePair(s, i - 1)))
                     phrase.Append(ch);
             }
             return phrase.ToString();

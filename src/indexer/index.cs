@@ -72,12 +72,11 @@ namespace indexer
         /// <summary>
         /// Must run after loadXMPIndex, since only fields already in XMPIndex get a prefixed key.
         /// Example: with XMPIndex "urn:a:b:title" -&gt; "doctitle", the call ("dc", "urn:a:b") adds
-        /// "dc:title" -&gt; "doctitle". A prefix declared twice makes Add throw, which the catch in
-        /// doXMP handles.
+        /// "dc:title" -&gt; "doctitle". A prefix declared again takes the later URI.
         /// </summary>
         public static void addNameSpace(string name, string value)
         {
-            XMPNameSpace.Add(name, value);
+            XMPNameSpace[name] = value;
 
             string ns;
             string field;
@@ -91,7 +90,7 @@ namespace indexer
                 
                 if (value == ns)
                 {
-                    XMPIndexList.Add(name + ":" + field, pair.Value);
+                    XMPIndexList[name + ":" + field] = pair.Value;
                     
                 }
             }
@@ -116,7 +115,7 @@ namespace indexer
         public static void doXMP(string docInfo,Document doc)
         {
             string content;
-            string element;
+            string element = "";
 
             try
             {
@@ -152,23 +151,23 @@ namespace indexer
                             }
                         }
 
-                        // MoveToAttribute left the reader on an attribute, and the element's Name
-                        // is still what this step reads. Only text that directly follows the start
-                        // tag is indexed. Nested child elements are reached by later iterations.
+                        // MoveToAttribute left the reader on an attribute, so it goes back to the
+                        // element for its Name. Only text that directly follows the start tag is
+                        // indexed, by the next iteration. Nested child elements are reached by
+                        // later iterations.
+                        txt.MoveToElement();
                         element = txt.Name.ToLower();
-                        // This advances the reader one node, so the outer Read continues after
-                        // that node.
-                        txt.Read();
-
-                        if (txt.NodeType == XmlNodeType.Text)
-                        {
-                            content = txt.Value;
-                            checkXMPIndex(element, content, doc);
-
-                            if (tabuladxcl.debug) tabuladxcl.doOut("XMP Element :(" + element + "/" + content + ")");
-
-                        }
                     }
+                    else if (txt.NodeType == XmlNodeType.Text)
+                    {
+                        content = txt.Value;
+                        checkXMPIndex(element, content, doc);
+
+                        if (tabuladxcl.debug) tabuladxcl.doOut("XMP Element :(" + element + "/" + content + ")");
+
+                    }
+                    // Past any other node, or an empty element, no text follows a start tag.
+                    if (txt.NodeType != XmlNodeType.Element || txt.IsEmptyElement) element = "";
 
                 }
             }
@@ -191,9 +190,9 @@ namespace indexer
                 if (docInfoReader.NodeType == XmlNodeType.Element && docInfoReader.Name != "docinfo")
                 {
                     element = docInfoReader.Name.ToLower();
-                    // ReadInnerXml returns the raw inner markup, with entities still escaped, and
-                    // moves the reader past the element.
-                    content = docInfoReader.ReadInnerXml();
+                    // The raw inner markup, with entities still escaped. The reader stops on the
+                    // element's end tag, so the next Read reaches the following element.
+                    content = readXml(docInfoReader, false);
                     if (tabuladxcl.debug) tabuladxcl.doOut("DocInfo Element :("+element+"/"+content+")");
 
                     doc.Add(Field.Text(element, content));
@@ -214,9 +213,9 @@ namespace indexer
                 if (propertiesReader.NodeType == XmlNodeType.Element && propertiesReader.Name != "properties")
                 {
                     element = propertiesReader.Name.ToLower();
-                    // ReadInnerXml keeps entities escaped, so "&amp;" is turned back into "&"
+                    // The inner markup keeps entities escaped, so "&amp;" is turned back into "&"
                     // before the value is stored.
-                    content = propertiesReader.ReadInnerXml().Replace( "&amp;","&");
+                    content = readXml(propertiesReader, false).Replace( "&amp;","&");
 
                     // The two date-like properties are stored as tokenized text. Every other
                     // property is stored as an untokenized keyword, so it matches only as a whole
@@ -234,6 +233,7 @@ namespace indexer
 
         public static void indexFile(IndexWriter writer, string fileName)
         {
+            XmlTextReader txt = null;
             try
             {
                 
@@ -252,7 +252,7 @@ namespace indexer
                 XmlNamespaceManager nsMgr = new XmlNamespaceManager(new NameTable());
                 XmlParserContext ctxt = new XmlParserContext(null, nsMgr, null, XmlSpace.Preserve);
                 
-                XmlTextReader txt = new XmlTextReader(fileName);
+                txt = new XmlTextReader(fileName);
                 // No external DTDs or entities are fetched while reading the file.
                 txt.XmlResolver = null;
                 // With normalization off, the reader does not reject characters outside the XML
@@ -274,20 +274,20 @@ namespace indexer
 
                             if (txt.Name == "content")
                             {
-                                contents = txt.ReadInnerXml();
+                                contents = readXml(txt, false);
                                 doc.Add(Field.Text("contents", contents));
                             }
 
                             if (txt.Name == "bookmarks")
                             {
-                                bookmarks = txt.ReadInnerXml();
+                                bookmarks = readXml(txt, false);
                                 if (tabuladxcl.debug) tabuladxcl.doOut("Adding Bookmarks");
                                 doc.Add(Field.Text("bookmarks", bookmarks));
                             }
 
                             if (txt.Name == "annotations")
                             {
-                                annotations = txt.ReadInnerXml();
+                                annotations = readXml(txt, false);
                                 if (tabuladxcl.debug) tabuladxcl.doOut("Adding annotations");
                                 doc.Add(Field.Text("annotations", annotations));
 
@@ -297,16 +297,17 @@ namespace indexer
 
                                 // Runs for every element except "annotations". Each helper
                                 // receives the element's whole outer XML and reads it on its own
-                                // reader.
+                                // reader. Each read leaves the file's reader on the element's end
+                                // tag, so the next Read reaches the following section.
                                 if (txt.Name == "docinfo")
                                 {
                                     if (tabuladxcl.debug) tabuladxcl.doOut("Adding Docinfo");
-                                    doDocInfo(txt.ReadOuterXml(), doc);
+                                    doDocInfo(readXml(txt, true), doc);
                                 }
                                 else if (txt.Name == "properties")
                                 {
                                     if (tabuladxcl.debug) tabuladxcl.doOut("Adding Properties");
-                                    doProperties(txt.ReadOuterXml(), doc);
+                                    doProperties(readXml(txt, true), doc);
                                 }
                                 else if (txt.Name == "xmlmetadata")
                                 {
@@ -315,7 +316,7 @@ namespace indexer
                                     // still indexed.
                                     try
                                     {
-                                        doXMP(txt.ReadOuterXml(), doc);
+                                        doXMP(readXml(txt, true), doc);
                                     }
                                     catch (Exception Ex)
                                     {
@@ -342,12 +343,26 @@ namespace indexer
             }
             catch (Exception ex)
             {
+                if (txt != null) txt.Close();
                 tabuladxcl.doOut("Error Indexing File "+ex.Message);
                 if (tabuladxcl.debug) tabuladxcl.doOut(ex.StackTrace);
             }
 
         }
 
+
+        /// <summary>
+        /// The inner (or outer) XML of the element the reader is on. It is read through a subtree,
+        /// so the reader stops on the element's end tag rather than on the node after it.
+        /// </summary>
+        static string readXml(XmlReader reader, bool outer)
+        {
+            using (XmlReader element = reader.ReadSubtree())
+            {
+                element.MoveToContent();
+                return outer ? element.ReadOuterXml() : element.ReadInnerXml();
+            }
+        }
 
         /// <summary>
         /// Removes characters that are not valid in XML, along with the five markup characters.

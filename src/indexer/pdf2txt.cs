@@ -35,7 +35,7 @@ namespace indexer
             }
             if (tabuladxcl.debug) tabuladxcl.doOut("After Extract Text Test");
 
-            TextReader tr = new StreamReader(targetFile, System.Text.Encoding.UTF8);
+            TextReader tr = new StreamReader(targetFile, System.Text.Encoding.Default);
             returnString = tr.ReadToEnd();
             returnString = returnString.Replace('&', ' ');
             returnString = returnString.Replace('<', ' ');

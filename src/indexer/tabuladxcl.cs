@@ -722,6 +722,7 @@ namespace indexer
                 {
                     doOut(e.StackTrace);
                 }
+                return;
             }
 
            

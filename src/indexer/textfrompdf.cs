@@ -63,7 +63,7 @@ namespace indexer
                     p.Start();
                     string output = p.StandardOutput.ReadToEnd();
                     p.WaitForExit();
-                    TextReader tr = new StreamReader(outputFile, System.Text.Encoding.UTF7);
+                    TextReader tr = new StreamReader(outputFile, System.Text.Encoding.UTF8);
                     txt = "";
                     txt = tr.ReadToEnd();
 
@@ -81,7 +81,7 @@ namespace indexer
                 }
                 catch (Exception e)
                 {
-                    if (tabuladxcl.debug) tabuladxcl.doOut("Error Indexing File : " + e.Message);
+                    tabuladxcl.doOut("Error Indexing File : " + e.Message);
                     txt = "";
                 }
             }

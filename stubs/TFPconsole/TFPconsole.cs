@@ -1,7 +1,7 @@
 // Stand-in for TFPconsole.exe, the outside text extractor that indexer/textfrompdf.cs runs as
 // TFPconsole.exe "<pdf>" "<txt>": writes the text of every page of the PDF, line by line, to the
-// second file with PdfPig, in the UTF-7 that textfrompdf.cs reads it with. Exits 0, or 1 when the
-// PDF can't be read.
+// second file with PdfPig, in the UTF-8 (without a byte order mark) that textfrompdf.cs reads it
+// with. Exits 0, or 1 when the PDF can't be read.
 using System;
 using System.IO;
 using System.Text;
@@ -20,7 +20,7 @@ class TFPconsole
             {
                 foreach (Page page in document.GetPages()) text.AppendLine(ContentOrderTextExtractor.GetText(page));
             }
-            File.WriteAllText(args[1], text.ToString(), Encoding.UTF7);
+            File.WriteAllText(args[1], text.ToString(), new UTF8Encoding(false));
             return 0;
         }
         catch (Exception e)

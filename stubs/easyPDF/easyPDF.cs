@@ -3,6 +3,7 @@
 // checked.
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
@@ -48,7 +49,7 @@ namespace BCL.easyPDF6.Interop.EasyPDFProcessor
             }
         }
 
-        /// <summary>Writes the text of pages firstPage..lastPage (counted from 0), each ending in a line break, joined by the separator.</summary>
+        /// <summary>Writes the text of pages firstPage..lastPage (counted from 0), each ending in a line break, joined by the separator, in the code page (ANSI: the system's).</summary>
         public void ExtractText(string pdf, string targetFile, string password, int firstPage, int lastPage, string pageSeparator, prcCodePage codePage)
         {
             ParsingOptions options = new ParsingOptions();
@@ -58,7 +59,7 @@ namespace BCL.easyPDF6.Interop.EasyPDFProcessor
             {
                 for (int i = firstPage; i <= lastPage; i++) pages.Add(ContentOrderTextExtractor.GetText(document.GetPage(i + 1)) + "\n");
             }
-            File.WriteAllText(targetFile, string.Join(pageSeparator, pages));
+            File.WriteAllText(targetFile, string.Join(pageSeparator, pages), Encoding.Default);
         }
     }
 }

@@ -40,7 +40,9 @@ namespace CommandLine.Utility
 				//   -param1  value1    ->   (empty) |  -param1  |  value1
 				//   --param  "" /pa ss ->   (empty) |  --param  |  ""
 				// When the value is inside quotes an extra ""/'' pair is created
-				Parts = Spliter.Split(Txt,3);
+				// A parameter waiting for its value takes the whole next argument
+				// unless that starts like a parameter, so "C:\x" or "a=b" stays one value.
+				Parts = (Parameter != null && !Regex.IsMatch(Txt, @"^-{1,2}|^/")) ? new string[] { Txt } : Spliter.Split(Txt,3);
 				
 				switch(Parts.Length)
 				{
