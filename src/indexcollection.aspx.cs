@@ -12,6 +12,7 @@ public partial class indexcollection : System.Web.UI.Page
     public string collectionid;
     public string indexAction;
     public string tabuladxEXE="";
+    public string idArgument = "";
     public string configDef = "";
     public string appDir;
 
@@ -50,6 +51,8 @@ public partial class indexcollection : System.Web.UI.Page
             Response.Write("<SCRIPT>alert('Error - collectionid is not valid');</SCRIPT>");
             Response.End();
         }
+        // The id quoted, so that it stays one argument of the indexer's command line.
+        idArgument = "\"" + collectionid.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
         
         Response.Write("<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\">");
@@ -208,7 +211,7 @@ public partial class indexcollection : System.Web.UI.Page
         }
 
         oTask.ApplicationName = tabuladxEXE;
-        oTask.Parameters = "/id=\"" + collectionid.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" /op=index";
+        oTask.Parameters = "/id=" + idArgument + " /op=index";
         oTask.Comment = "Tabula DX indexing for Collection " + collectionid;
 
         if (indexUsername != "") oTask.SetAccountInformation(indexUsername, indexUserPassword);
@@ -319,7 +322,7 @@ public partial class indexcollection : System.Web.UI.Page
         }
 
         oTask.ApplicationName=tabuladxEXE;
-		oTask.Parameters="/id=\"" + collectionid.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" /op=index";
+		oTask.Parameters="/id=" + idArgument + " /op=index";
 		oTask.Comment = "Tabula DX indexing for Collection " + collectionid;
 
         if (indexUsername != "") oTask.SetAccountInformation(indexUsername, indexUserPassword);
@@ -360,7 +363,7 @@ public partial class indexcollection : System.Web.UI.Page
         }
 
         oTask.ApplicationName=tabuladxEXE;
-		oTask.Parameters="/id=\"" + collectionid.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" /op=clear";
+		oTask.Parameters="/id=" + idArgument + " /op=clear";
 		oTask.Comment = "Tabula DX Clearing Collection " + collectionid;
 
         if (indexUsername != "") oTask.SetAccountInformation(indexUsername, indexUserPassword);
@@ -400,7 +403,7 @@ public partial class indexcollection : System.Web.UI.Page
         }
 
         oTask.ApplicationName = tabuladxEXE;
-        oTask.Parameters = "/id=\"" + collectionid.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" /op=index";
+        oTask.Parameters = "/id=" + idArgument + " /op=index";
         oTask.Comment = "Tabula DX indexing for Collection " + collectionid;
         oTask.SetAccountInformation("INDEX_USER_PLACEHOLDER", "INDEX_PASSWORD_PLACEHOLDER");
 
