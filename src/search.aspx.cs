@@ -341,8 +341,6 @@ public partial class search : System.Web.UI.Page
 
 		Response.Write(resultdoc);
 
-        searcher.Close();
-
 		Response.End();
     }
 
