@@ -112,27 +112,27 @@ namespace indexer
             }
         }
 
-        public static void doXMP(string docInfo,Document doc)
+        public static void doXMP(string xmp,Document doc)
         {
             string content;
             string element = "";
 
             try
             {
-                XmlTextReader txt = new XmlTextReader(new StringReader(docInfo));
+                XmlTextReader reader = new XmlTextReader(new StringReader(xmp));
 
-                while (txt.Read())
+                while (reader.Read())
                 {
                     // Attributes are read before the element's text. This registers a prefix
                     // declared on an element before that element's own text is checked.
-                    if (txt.NodeType == XmlNodeType.Element && txt.Name != "xmlmetadata")
+                    if (reader.NodeType == XmlNodeType.Element && reader.Name != "xmlmetadata")
                     {
-                        if (txt.HasAttributes)
+                        if (reader.HasAttributes)
                         {
-                            for (int i = 0; i < txt.AttributeCount; i++)
+                            for (int i = 0; i < reader.AttributeCount; i++)
                             {
-                                txt.MoveToAttribute(i); // Go To the i-th attribute.
-                                element = txt.Name.ToLower();
+                                reader.MoveToAttribute(i); // Go To the i-th attribute.
+                                element = reader.Name.ToLower();
 
                                 // A prefix declaration is turned into a mapping. Any other
                                 // attribute is treated as a possible XMP value, with its
@@ -140,12 +140,12 @@ namespace indexer
                                 if (element.Length >= 6 && element.Substring(0, 6) == "xmlns:")
                                 {
                                     element = element.Substring(6);
-                                    content = txt.GetAttribute(i);
+                                    content = reader.GetAttribute(i);
                                     addNameSpace(element, content);
                                 }
                                 else
                                 {
-                                    content = txt.GetAttribute(i);
+                                    content = reader.GetAttribute(i);
                                     checkXMPIndex(element, content, doc);
                                 }
                             }
@@ -155,19 +155,19 @@ namespace indexer
                         // element for its Name. Only text that directly follows the start tag is
                         // indexed, by the next iteration. Nested child elements are reached by
                         // later iterations.
-                        txt.MoveToElement();
-                        element = txt.Name.ToLower();
+                        reader.MoveToElement();
+                        element = reader.Name.ToLower();
                     }
-                    else if (txt.NodeType == XmlNodeType.Text)
+                    else if (reader.NodeType == XmlNodeType.Text)
                     {
-                        content = txt.Value;
+                        content = reader.Value;
                         checkXMPIndex(element, content, doc);
 
                         if (tabuladxcl.debug) tabuladxcl.doOut("XMP Element :(" + element + "/" + content + ")");
 
                     }
                     // Past any other node, or an empty element, no text follows a start tag.
-                    if (txt.NodeType != XmlNodeType.Element || txt.IsEmptyElement) element = "";
+                    if (reader.NodeType != XmlNodeType.Element || reader.IsEmptyElement) element = "";
 
                 }
             }
@@ -233,7 +233,7 @@ namespace indexer
 
         public static void indexFile(IndexWriter writer, string fileName)
         {
-            XmlTextReader txt = null;
+            XmlTextReader reader = null;
             try
             {
                 
@@ -249,45 +249,42 @@ namespace indexer
 
                 loadXMPIndex();
 
-                XmlNamespaceManager nsMgr = new XmlNamespaceManager(new NameTable());
-                XmlParserContext ctxt = new XmlParserContext(null, nsMgr, null, XmlSpace.Preserve);
-                
-                txt = new XmlTextReader(fileName);
+                reader = new XmlTextReader(fileName);
                 // No external DTDs or entities are fetched while reading the file.
-                txt.XmlResolver = null;
+                reader.XmlResolver = null;
                 // With normalization off, the reader does not reject characters outside the XML
                 // ranges that the converted text may contain.
-                txt.Normalization = false;
+                reader.Normalization = false;
 
-                if (tabuladxcl.debug) tabuladxcl.doOut("Normalization=" + txt.Normalization);
+                if (tabuladxcl.debug) tabuladxcl.doOut("Normalization=" + reader.Normalization);
                 string contents;
                 string bookmarks;
                 string annotations;
 
                 Document doc = new Document();
 
-                while (txt.Read())
+                while (reader.Read())
                 {
-                    switch (txt.NodeType)
+                    switch (reader.NodeType)
                     {
                         case XmlNodeType.Element:
 
-                            if (txt.Name == "content")
+                            if (reader.Name == "content")
                             {
-                                contents = readXml(txt, false);
+                                contents = readXml(reader, false);
                                 doc.Add(Field.Text("contents", contents));
                             }
 
-                            if (txt.Name == "bookmarks")
+                            if (reader.Name == "bookmarks")
                             {
-                                bookmarks = readXml(txt, false);
+                                bookmarks = readXml(reader, false);
                                 if (tabuladxcl.debug) tabuladxcl.doOut("Adding Bookmarks");
                                 doc.Add(Field.Text("bookmarks", bookmarks));
                             }
 
-                            if (txt.Name == "annotations")
+                            if (reader.Name == "annotations")
                             {
-                                annotations = readXml(txt, false);
+                                annotations = readXml(reader, false);
                                 if (tabuladxcl.debug) tabuladxcl.doOut("Adding annotations");
                                 doc.Add(Field.Text("annotations", annotations));
 
@@ -299,24 +296,24 @@ namespace indexer
                                 // receives the element's whole outer XML and reads it on its own
                                 // reader. Each read leaves the file's reader on the element's end
                                 // tag, so the next Read reaches the following section.
-                                if (txt.Name == "docinfo")
+                                if (reader.Name == "docinfo")
                                 {
                                     if (tabuladxcl.debug) tabuladxcl.doOut("Adding Docinfo");
-                                    doDocInfo(readXml(txt, true), doc);
+                                    doDocInfo(readXml(reader, true), doc);
                                 }
-                                else if (txt.Name == "properties")
+                                else if (reader.Name == "properties")
                                 {
                                     if (tabuladxcl.debug) tabuladxcl.doOut("Adding Properties");
-                                    doProperties(readXml(txt, true), doc);
+                                    doProperties(readXml(reader, true), doc);
                                 }
-                                else if (txt.Name == "xmlmetadata")
+                                else if (reader.Name == "xmlmetadata")
                                 {
                                     if (tabuladxcl.debug) tabuladxcl.doOut("Adding XMP");
                                     // An XMP failure is reported and the rest of the document is
                                     // still indexed.
                                     try
                                     {
-                                        doXMP(readXml(txt, true), doc);
+                                        doXMP(readXml(reader, true), doc);
                                     }
                                     catch (Exception Ex)
                                     {
@@ -334,7 +331,7 @@ namespace indexer
                             break;
                     }
                 }
-                txt.Close();
+                reader.Close();
                 // Exactly one index document is added per file. Any earlier exception skips this
                 // step, so a failed file adds nothing.
                 writer.AddDocument(doc);
@@ -343,7 +340,7 @@ namespace indexer
             }
             catch (Exception ex)
             {
-                if (txt != null) txt.Close();
+                if (reader != null) reader.Close();
                 tabuladxcl.doOut("Error Indexing File "+ex.Message);
                 if (tabuladxcl.debug) tabuladxcl.doOut(ex.StackTrace);
             }
