@@ -38,7 +38,7 @@ namespace indexer
                 if (tabuladxcl.debug) tabuladxcl.doOut(xmlFileName);
 
 
-                string diagStr = "";
+                string pageSep = "";
 
                 DateTime dt = System.IO.File.GetCreationTime(pdfFile);
                 DateTime md = System.IO.File.GetLastWriteTime(pdfFile);
@@ -65,9 +65,9 @@ namespace indexer
                 {
                     while (enumerator.MoveNext())
                     {
-                        xml += "<" + stripSpecialXMLCharacters(enumerator.Current.Key.ToString()).Replace(" ", "") + ">";
-                        xml += xmlSafe(enumerator.Current.Value.ToString());
-                        xml += "</" + stripSpecialXMLCharacters(enumerator.Current.Key.ToString()).Replace(" ", "") + ">\n";
+                        xml += "<" + stripSpecialXMLCharacters(enumerator.Current.Key).Replace(" ", "") + ">";
+                        xml += xmlSafe(enumerator.Current.Value);
+                        xml += "</" + stripSpecialXMLCharacters(enumerator.Current.Key).Replace(" ", "") + ">\n";
                     }
                 }
                 xml += "</docinfo>\n";
@@ -100,7 +100,7 @@ namespace indexer
                 {
                     if (tabuladxcl.debug) tabuladxcl.doOut("ExtractEngineA:" + tabuladx.Properties.Settings.Default.ExtractEngineA);
                     if (tabuladx.Properties.Settings.Default.ExtractEngineA == "1") txt = textfrompdf.ExtractText(pdfFile);
-                    else if (tabuladx.Properties.Settings.Default.ExtractEngineA == "2") txt = pdf2txt.ConvertPDFtoTXT(pdfFile, reader.NumberOfPages, diagStr, xmlFileName);
+                    else if (tabuladx.Properties.Settings.Default.ExtractEngineA == "2") txt = pdf2txt.ConvertPDFtoTXT(pdfFile, reader.NumberOfPages, pageSep, xmlFileName);
                     else tabuladxcl.doOut("No A engine specified");
                 } catch (Exception e)
                 {
@@ -117,7 +117,7 @@ namespace indexer
                         if (txt == "") tabuladxcl.doOut("No contents found with ExtractEngineA, trying ExtractEngineB");
                         if (tabuladxcl.debug) tabuladxcl.doOut("ExtractEngineB:" + tabuladx.Properties.Settings.Default.ExtractEngineB);
                         if (tabuladx.Properties.Settings.Default.ExtractEngineB == "1") txt = textfrompdf.ExtractText(pdfFile);
-                        else if (tabuladx.Properties.Settings.Default.ExtractEngineB == "2") txt = pdf2txt.ConvertPDFtoTXT(pdfFile, reader.NumberOfPages, diagStr, xmlFileName);
+                        else if (tabuladx.Properties.Settings.Default.ExtractEngineB == "2") txt = pdf2txt.ConvertPDFtoTXT(pdfFile, reader.NumberOfPages, pageSep, xmlFileName);
                         else tabuladxcl.doOut("No B engine specified");
                     }
                     catch (Exception e)
@@ -161,8 +161,7 @@ namespace indexer
                 IList<PdfObject> annots = array.ArrayList;
                 for (int j = 0; j < annots.Count; ++j)
                 {
-                    PdfObject pdfObj = (PdfObject)annots[j];
-                    PrIndirectReference pRef = null;
+                    PdfObject pdfObj = annots[j];
                     {
                         PdfDictionary annotation = (PdfDictionary)PdfReader.GetPdfObject(pdfObj);
                         PdfName destination = (PdfName)annotation.Get(PdfName.Subtype);

@@ -352,7 +352,7 @@ namespace indexer
        static void indexFile(string f, int p )
         {
             string thumbnail = "";
-            string xmlx = "";
+            string xmlFile = "";
             string uid = "";
             string td = "";
            
@@ -361,7 +361,7 @@ namespace indexer
             // Thumbnail Generator expects a certain format
             thumbnail = f.Replace(a_folderPaths[p], thumbnailFolder) + "." + p + ".gif";
             uid = Path.GetFileNameWithoutExtension(f);
-            xmlx = appLocation + @"/collections/" + collectionID + @"/temp/" + uid + ".xml";
+            xmlFile = appLocation + @"/collections/" + collectionID + @"/temp/" + uid + ".xml";
 
             doOut("");
             doOut("Processing " + f);
@@ -404,14 +404,14 @@ namespace indexer
             //
             // Generate XML file for the PDF
             if ( debug ) doOut("Generating XML file for " + f);
-            if (genixml.genixmlfile(f, xmlx, thumbnail, indexStart.ToString("yyyyMMddHHmmss")))
+            if (genixml.genixmlfile(f, xmlFile, thumbnail, indexStart.ToString("yyyyMMddHHmmss")))
             {                
                 if ( debug ) doOut("Indexing " + f);
                 // A fresh writer is opened with create=false for every file, so it appends. It is
                 // closed straight away so that the next file's delIndexEntry and checkFile see
                 // this document.
                 IndexWriter writer = new IndexWriter(indexFolder, new StandardAnalyzer(),false);
-                index.indexFile(writer, xmlx);
+                index.indexFile(writer, xmlFile);
                 writer.Close();
             }
             else
@@ -422,9 +422,9 @@ namespace indexer
             try
             {
                 // In debug the temporary XML is kept so that it can be inspected.
-                if ( !debug ) File.Delete(xmlx);
+                if ( !debug ) File.Delete(xmlFile);
             } catch( Exception e ) {
-                doOut("Could not delete temporary XML file : " + xmlx + " (" + e.Message + ")");
+                doOut("Could not delete temporary XML file : " + xmlFile + " (" + e.Message + ")");
                 if (debug) doOut(e.StackTrace);
             }
         }

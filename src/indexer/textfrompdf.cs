@@ -64,7 +64,6 @@ namespace indexer
                     string output = p.StandardOutput.ReadToEnd();
                     p.WaitForExit();
                     TextReader tr = new StreamReader(outputFile, System.Text.Encoding.UTF8);
-                    txt = "";
                     txt = tr.ReadToEnd();
 
                     txt = txt.Replace('&', ' ');
