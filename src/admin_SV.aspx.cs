@@ -18,9 +18,9 @@ public class configuration : System.Web.UI.Page
             Response.End();
         }
 
-        string sRelPath = System.Web.HttpContext.Current.Server.MapPath("collections.aspx");
-        sRelPath = sRelPath.Substring(0, sRelPath.IndexOf("/collections.aspx"));
-        configDef = sRelPath + @"/config/tabuladx_config.xml";
+        string apphome = System.Web.HttpContext.Current.Server.MapPath("collections.aspx");
+        apphome = apphome.Substring(0, apphome.IndexOf("/collections.aspx"));
+        configDef = apphome + @"/config/tabuladx_config.xml";
 
         /************ WRITE *************/
         Response.Write("<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\">");

@@ -72,9 +72,9 @@ public partial class editcollection : System.Web.UI.Page
         Response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"style.css\" title=\"1024px style\" media=\"screen,projection\" />");
         Response.Write("</head>");
 
-        collectionid = (string)Request["collectionid"];
-        string commupdate = (Request.Form["collectionupdate"]);
-        string commdelete = (Request.Form["collectiondelete"]);
+        collectionid = Request["collectionid"];
+        string commupdate = Request.Form["collectionupdate"];
+        string commdelete = Request.Form["collectiondelete"];
         string apphome = System.Web.HttpContext.Current.Server.MapPath("collections.aspx");
         apphome = apphome.Substring(0, apphome.IndexOf("/collections.aspx"));
         collectionDef = apphome + "/collections" + "/" + collectionid + "/config_" + collectionid + ".xml";
@@ -118,27 +118,27 @@ public partial class editcollection : System.Web.UI.Page
     private bool doUpdate()
     {
         //get the form values
-        collectionName = (string)Request.Form["collectionName"];
-        indexFolder = (string)Request.Form["indexFolder"];
-        collectionid = (string)Request.Form["collectionid"];
-        collectionDescription = (string)Request.Form["collectionDescription"];
-        folderPaths = (string)Request.Form["folderPaths"];
+        collectionName = Request.Form["collectionName"];
+        indexFolder = Request.Form["indexFolder"];
+        collectionid = Request.Form["collectionid"];
+        collectionDescription = Request.Form["collectionDescription"];
+        folderPaths = Request.Form["folderPaths"];
 
-        filePattern = (string)Request.Form["filePattern"];
-        indexBatchSize = (string)Request.Form["indexBatchSize"];
-        resultsPerPage = (string)Request.Form["resultsPerPage"];
-        alwaysOptimize = ((string)Request.Form["alwaysOptimize"] != null) ? "true" : "false";
-        checkDeleted = ((string)Request.Form["checkDeleted"] != null) ? "true" : "false";
-        XSLFile = (string)Request.Form["XSLFile"];
-        thumbnails = ((string)Request.Form["thumbnails"] != null) ? "true" : "false";
-        thumbnailFolder = (string)Request.Form["thumbnailFolder"];
-        indexLogging = ((string)Request.Form["indexLogging"] != null) ? "true" : "false";
-        indexLogFile = (string)Request.Form["indexLogFile"];
-        indexDocInfo = ((string)Request.Form["indexDocInfo"] != null) ? "true" : "false";
-        indexBookmarks = ((string)Request.Form["indexBookmarks"] != null) ? "true" : "false";
-        indexXMP = ((string)Request.Form["indexXMP"] != null) ? "true" : "false";
-        indexAnnotations = ((string)Request.Form["indexAnnotations"] != null) ? "true" : "false";
-        XMPFields = (string)Request.Form["XMPFields"];
+        filePattern = Request.Form["filePattern"];
+        indexBatchSize = Request.Form["indexBatchSize"];
+        resultsPerPage = Request.Form["resultsPerPage"];
+        alwaysOptimize = (Request.Form["alwaysOptimize"] != null) ? "true" : "false";
+        checkDeleted = (Request.Form["checkDeleted"] != null) ? "true" : "false";
+        XSLFile = Request.Form["XSLFile"];
+        thumbnails = (Request.Form["thumbnails"] != null) ? "true" : "false";
+        thumbnailFolder = Request.Form["thumbnailFolder"];
+        indexLogging = (Request.Form["indexLogging"] != null) ? "true" : "false";
+        indexLogFile = Request.Form["indexLogFile"];
+        indexDocInfo = (Request.Form["indexDocInfo"] != null) ? "true" : "false";
+        indexBookmarks = (Request.Form["indexBookmarks"] != null) ? "true" : "false";
+        indexXMP = (Request.Form["indexXMP"] != null) ? "true" : "false";
+        indexAnnotations = (Request.Form["indexAnnotations"] != null) ? "true" : "false";
+        XMPFields = Request.Form["XMPFields"];
 
         folderPaths = folderPaths.Replace("\r\n", ";").TrimEnd(';');
         string[] arrFolders = folderPaths.Split(';');

@@ -284,10 +284,10 @@ public partial class indexcollection : System.Web.UI.Page
             }
             else if (type == "hour")
             {
-                DailyTrigger dt2 = new DailyTrigger(shour, sminute);
-                dt2.DurationMinutes = 1440;
-                dt2.IntervalMinutes = 60;
-                oTask.Triggers.Add(dt2);
+                DailyTrigger dt = new DailyTrigger(shour, sminute);
+                dt.DurationMinutes = 1440;
+                dt.IntervalMinutes = 60;
+                oTask.Triggers.Add(dt);
             }
 
 

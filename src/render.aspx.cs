@@ -112,7 +112,7 @@ public partial class render : System.Web.UI.Page
                 width = image.Width;
                 height = image.Height;
 
-                newHeight = (int)(((float)resizeThumbnailWidth) * (float)height / width);
+                newHeight = (int)(((float)resizeThumbnailWidth) * height / width);
 
                 HttpContext.Current.Response.ContentType = "image/jpeg";
                 using (System.Drawing.Image resized = ImageResizer(image, resizeThumbnailWidth, newHeight))

@@ -61,31 +61,30 @@ public partial class search : System.Web.UI.Page
     {
 
         string resultdoc;
-        string e_view="";
-        Exception ex;
+        string settingName="";
 
 
 		try
 		{
-            e_view = "generatedTitleLength"; 
+            settingName = "generatedTitleLength"; 
             generatedTitleLength = Convert.ToInt32(ConfigurationManager.AppSettings["generatedTitleLength"]);
 
-            e_view = "highlightMaxDocBytesToAnalyze"; 
+            settingName = "highlightMaxDocBytesToAnalyze"; 
             highlightMaxDocBytesToAnalyze = Convert.ToInt32(ConfigurationManager.AppSettings["highlightMaxDocBytesToAnalyze"]);
 
-            e_view = "highlightNumFragments"; 
+            settingName = "highlightNumFragments"; 
             highlightNumFragments = Convert.ToInt32(ConfigurationManager.AppSettings["highlightNumFragments"]);
 
-            e_view = "highlightDelimiter"; 
+            settingName = "highlightDelimiter"; 
             highlightDelimiter = ConfigurationManager.AppSettings["highlightDelimiter"];
 
-            e_view = "highlightLength"; 
+            settingName = "highlightLength"; 
             highlightLength = Convert.ToInt32(ConfigurationManager.AppSettings["highlightLength"]);
 
-            e_view = "defaultOperator"; 
+            settingName = "defaultOperator"; 
             defaultOperator = ConfigurationManager.AppSettings["defaultOperator"];
 
-            e_view = "resultstart";
+            settingName = "resultstart";
             if (Request["resultstart"] != null)
             {
                 try
@@ -100,8 +99,7 @@ public partial class search : System.Web.UI.Page
 		}
 		catch (Exception ce)
 		{
-            ex = ce;
-            doError("Error Processing Configuration Settings : " + e_view, ":" + ex.Message);
+            doError("Error Processing Configuration Settings : " + settingName, ":" + ce.Message);
 		}
  
         //we must have a collectionid 
@@ -140,7 +138,7 @@ public partial class search : System.Web.UI.Page
             if (Request["resultsPerPage"] != null) resultsPerPage = Convert.ToInt32(Request["resultsPerPage"]);
 
         }
-        catch (Exception qq)
+        catch (Exception)
         {
             doError("Error obtaining collection properties", "");
         }
@@ -163,9 +161,7 @@ public partial class search : System.Web.UI.Page
         }
         catch (Exception ec)
         {
-            ex = ec;
-            
-            Response.Write("<BR>" + "Access Problem" + "<BR>" + HttpUtility.HtmlEncode(ex.Message));
+            Response.Write("<BR>" + "Access Problem" + "<BR>" + HttpUtility.HtmlEncode(ec.Message));
             Response.Write("<BR><BR>*** This may be due to the web application not running with sufficient privilege or the index files have been deleted ***");
             Response.Write("<BR><BR>*** Please ensure that the application is running with integrated authentication or with a more privileged anonymous user configuration ***");
             Response.End();
@@ -203,9 +199,8 @@ public partial class search : System.Web.UI.Page
             }
             catch (Exception exe)
             {
-                ex = exe;
-                Response.Write(HttpUtility.HtmlEncode(ex.Message));
-                Response.Write(HttpUtility.HtmlEncode(ex.StackTrace));
+                Response.Write(HttpUtility.HtmlEncode(exe.Message));
+                Response.Write(HttpUtility.HtmlEncode(exe.StackTrace));
                 Response.End();
 
             }
